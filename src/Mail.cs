@@ -189,9 +189,9 @@ namespace MailTool
 
                 //SmtpClient
                 string oSMTP_Host = (string.IsNullOrEmpty(oMailSettings.Smtp.Network.Host) ? _SMTP_Host : oMailSettings.Smtp.Network.Host);
-                // A port of 0 counts as not configured here, so the static port, 25 by default, is
-                // used.
-                int oSMTP_Port = (oMailSettings.Smtp.Network.Port == 0 ? _SMTP_Port : oMailSettings.Smtp.Network.Port);
+                // A port that the config file does not set, or sets to 0, counts as not configured
+                // here, so the static port, 25 by default, is used.
+                int oSMTP_Port = (oMailSettings.Smtp.Network.Port == 0 || oMailSettings.Smtp.Network.ElementInformation.Properties["port"].ValueOrigin != PropertyValueOrigin.SetHere ? _SMTP_Port : oMailSettings.Smtp.Network.Port);
                 SmtpClient oSmtpClient = new SmtpClient(oSMTP_Host, oSMTP_Port);
                 // The SSL choice comes only from the static field, not from the config section.
                 oSmtpClient.EnableSsl = _SMTP_EnableSsl;

@@ -161,7 +161,7 @@ namespace MailTool.Tests
             Assert.Contains(ConfigFrom, Assert.Single(oServer.ReceivedEmail).Headers["From"]);
 
             oServer.ClearReceivedEmail();
-            Assert.Equal("", SendInDomain("1", "<smtp><network port=\"0\" /></smtp>"));
+            Assert.Equal("", SendInDomain("1", "<smtp />"));
             Assert.Contains("static@mail.example", Assert.Single(oServer.ReceivedEmail).Headers["From"]);
         }
 
