@@ -35,11 +35,6 @@ namespace MailTool.Tests
             Mail.SMTP_EnableSsl = oEnableSsl;
         }
 
-        private static List<MailAddress> List(params string[] pAddress)
-        {
-            return pAddress.Select(o => new MailAddress(o)).ToList();
-        }
-
         private static bool InHeaders(SmtpMessage pMessage, string pText)
         {
             return pMessage.Headers.AllKeys.Any(o => pMessage.Headers[o].Contains(pText));
@@ -82,7 +77,8 @@ namespace MailTool.Tests
         public void SendMail_ToCcBcc_DeliversOneHtmlMessage()
         {
             string oBody = "<p>你好 <b>World</b></p>";
-            string oResult = Mail.SendMail(List("To One <to@mail.example>"), "主旨 Subject", ref oBody, List("cc@mail.example"), List("bcc@mail.example"));
+            string oResult = Mail.SendMail(Mail.GetMailAddressList(new[] { "To One <to@mail.example>" }), "主旨 Subject", ref oBody,
+                Mail.GetMailAddressList(new[] { "cc@mail.example" }), Mail.GetMailAddressList(new[] { "bcc@mail.example" }));
 
             Assert.Equal("", oResult);
             SmtpMessage oMessage = Assert.Single(oServer.ReceivedEmail);
@@ -101,7 +97,7 @@ namespace MailTool.Tests
         {
             string oBody = "Hi $Name$, see $Link$";
             Dictionary<string, string> oVariable = new Dictionary<string, string> { { "Name", "Ann" }, { "Link", "<a href=\"x.htm\">x</a>" } };
-            Assert.Equal("", Mail.SendMail(List("to@mail.example"), "Subject", ref oBody, oVariable));
+            Assert.Equal("", Mail.SendMail(Mail.GetMailAddressList(new[] { "to@mail.example" }), "Subject", ref oBody, oVariable));
 
             Assert.Equal("Hi Ann, see <a href=\"x.htm\">x</a>", oBody);
             Assert.Equal(oBody, Assert.Single(oServer.ReceivedEmail).MessageParts[0].BodyData);
