@@ -101,6 +101,8 @@ namespace MailTool
             // The shared path behind every public overload. Null lists, a null attachment array or
             // null variables just skip that step. Failures inside the try come back as text
             // instead of exceptions.
+            MailMessage oMail = null;
+            SmtpClient oSmtpClient = null;
             try
             {
                 // UTF-8 is used for both subject and body so non-ASCII text survives.
@@ -147,7 +149,7 @@ namespace MailTool
                 }
 
                 //=====寄給信件服務器
-                MailMessage oMail = new MailMessage();
+                oMail = new MailMessage();
                 // An empty configured sender falls back to the static From.
                 oMail.From = (string.IsNullOrEmpty(oMailSettings.Smtp.From) ? _From : new MailAddress(oMailSettings.Smtp.From));
 
@@ -192,9 +194,9 @@ namespace MailTool
                 // A port that the config file does not set, or sets to 0, counts as not configured
                 // here, so the static port, 25 by default, is used.
                 int oSMTP_Port = (oMailSettings.Smtp.Network.Port == 0 || oMailSettings.Smtp.Network.ElementInformation.Properties["port"].ValueOrigin != PropertyValueOrigin.SetHere ? _SMTP_Port : oMailSettings.Smtp.Network.Port);
-                SmtpClient oSmtpClient = new SmtpClient(oSMTP_Host, oSMTP_Port);
-                // The SSL choice comes only from the static field, not from the config section.
-                oSmtpClient.EnableSsl = _SMTP_EnableSsl;
+                oSmtpClient = new SmtpClient(oSMTP_Host, oSMTP_Port);
+                // enableSsl from the config file applies where the file sets it, else the static field.
+                oSmtpClient.EnableSsl = (oMailSettings.Smtp.Network.ElementInformation.Properties["enableSsl"].ValueOrigin == PropertyValueOrigin.SetHere ? oMailSettings.Smtp.Network.EnableSsl : _SMTP_EnableSsl);
 
                 oSmtpClient.Send(oMail);
 
@@ -214,6 +216,14 @@ namespace MailTool
                     ex = ex.InnerException;
                 }
                 return strErr;
+            }
+            finally
+            {
+                // Releases the connection and the attachment files, whether the send worked or not.
+                if (oMail != null)
+                    oMail.Dispose();
+                if (oSmtpClient != null)
+                    oSmtpClient.Dispose();
             }
         }
 

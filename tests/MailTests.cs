@@ -159,6 +159,12 @@ namespace MailTool.Tests
             oServer.ClearReceivedEmail();
             Assert.Equal("", SendInDomain("1", "<smtp />"));
             Assert.Contains("static@mail.example", Assert.Single(oServer.ReceivedEmail).Headers["From"]);
+
+            // enableSsl from the config file wins over the static false, so this server, which
+            // offers no TLS, gets nothing.
+            oServer.ClearReceivedEmail();
+            Assert.NotEqual("", SendInDomain("1", "<smtp><network host=\"localhost\" port=\"" + Port + "\" enableSsl=\"true\" /></smtp>"));
+            Assert.Equal(0, oServer.ReceivedEmailCount);
         }
 
         [Fact]
