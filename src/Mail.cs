@@ -166,21 +166,21 @@ namespace MailTool
 
                 //收件者
                 if (pTo != null)
-                    foreach (var MailAddress in pTo)
-                        if (MailAddress.Address.Trim() != string.Empty)
-                            oMail.To.Add(MailAddress);
+                    foreach (var oMailAddress in pTo)
+                        if (oMailAddress.Address.Trim() != string.Empty)
+                            oMail.To.Add(oMailAddress);
 
                 //副本
                 if (pCc != null)
-                    foreach (var MailAddress in pCc)
-                        if (MailAddress.Address.Trim() != string.Empty)
-                            oMail.CC.Add(MailAddress);
+                    foreach (var oMailAddress in pCc)
+                        if (oMailAddress.Address.Trim() != string.Empty)
+                            oMail.CC.Add(oMailAddress);
 
                 //密件副本
                 if (pBcc != null)
-                    foreach (var MailAddress in pBcc)
-                        if (MailAddress.Address.Trim() != string.Empty)
-                            oMail.Bcc.Add(MailAddress);
+                    foreach (var oMailAddress in pBcc)
+                        if (oMailAddress.Address.Trim() != string.Empty)
+                            oMail.Bcc.Add(oMailAddress);
 
                 //附加檔案
                 if (pfilePath != null)
