@@ -162,7 +162,7 @@ namespace MailTool
                 // The body is sent as HTML, so replacement values are inserted as HTML without
                 // escaping.
                 oMail.IsBodyHtml = true;
-                oMail.Priority = (System.Net.Mail.MailPriority.Normal);
+                oMail.Priority = MailPriority.Normal;
 
                 //收件者
                 if (pTo != null)
